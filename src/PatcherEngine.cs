@@ -48,8 +48,9 @@ public class ManifestData
 
 public class PatcherEngine
 {
-    private const string VersionCheckUrl = "https://updates.example/api/version.php";
-    private const string FallbackDownloadBaseUrl = "https://updates.example/updates/1v1/";
+    private static string UpdateServerRoot => Environment.GetEnvironmentVariable("LAUNCHER_UPDATE_SERVER") ?? "https://updates.example/";
+    private static string VersionCheckUrl => UpdateServerRoot + "api/version.php";
+    private static string FallbackDownloadBaseUrl => UpdateServerRoot + "updates/1v1/";
     private const string MainExecutableName = "1v1Client.exe";
 
     private readonly string _gameDirectory;
@@ -202,6 +203,7 @@ public class PatcherEngine
 
             if (filesToDownload.Count == 0)
             {
+                await File.WriteAllTextAsync(_localManifestPath, manifestJson, cancellationToken);
                 OnStatusChanged("Oyun dosyaları günceldir.");
                 OnProgressChanged(new PatchProgressEventArgs
                 {
@@ -321,6 +323,7 @@ public class PatcherEngine
             }
 
             stopwatch.Stop();
+            await File.WriteAllTextAsync(_localManifestPath, manifestJson, cancellationToken);
 
             OnStatusChanged("Tüm dosyalar doğrulandı ve kurulum tamamlandı.");
             OnProgressChanged(new PatchProgressEventArgs

@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace ValdaBex;
+
+public partial class App : Application
+{
+}
