@@ -261,6 +261,7 @@ public class PatcherEngine
 
                 var compressedUrl = baseUrl + fileMeta.path + ".gz";
                 var tempCompressedPath = targetPath + ".gz.tmp";
+                var tempTargetPath = targetPath + ".tmp";
 
                 OnStatusChanged($"Dosya güncelleniyor ({fileIndex}/{filesToDownload.Count}): {Path.GetFileName(fileMeta.path)}");
 
@@ -270,9 +271,10 @@ public class PatcherEngine
 
                     await using var contentStream = await response.Content.ReadAsStreamAsync(cancellationToken);
                     await using var tempCompressedStream = new FileStream(tempCompressedPath, FileMode.Create, FileAccess.Write, FileShare.None, 4096, true);
-                    await using var decompressedStream = new FileStream(targetPath, FileMode.Create, FileAccess.Write, FileShare.None, 4096, true);
+                    await using var decompressedStream = new FileStream(tempTargetPath, FileMode.Create, FileAccess.Write, FileShare.None, 4096, true);
                     await using var gzipStream = new GZipStream(contentStream, CompressionMode.Decompress);
-                    await using var cryptoStream = new CryptoStream(decompressedStream, MD5.Create(), CryptoStreamMode.Write);
+                    using var md5 = MD5.Create();
+                    await using var cryptoStream = new CryptoStream(decompressedStream, md5, CryptoStreamMode.Write);
 
                     var buffer = new byte[32768];
                     int bytesRead;
@@ -314,7 +316,15 @@ public class PatcherEngine
                             lastReportedMs = now;
                         }
                     }
+
+                    await cryptoStream.FlushFinalBlockAsync(cancellationToken);
+                    if (Convert.ToHexStringLower(md5.Hash!) != fileMeta.hash)
+                    {
+                        throw new InvalidDataException($"Geçersiz dosya özeti: {fileMeta.path}");
+                    }
                 }
+
+                File.Move(tempTargetPath, targetPath, true);
 
                 if (File.Exists(tempCompressedPath))
                 {

@@ -109,6 +109,19 @@ public sealed class PatcherEngineTests : IDisposable
         Assert.Equal(["Dosya güncelleniyor (1/1): levels.txt"], _statuses.Where(s => s.StartsWith("Dosya")));
         Assert.Equal("levels 2", File.ReadAllText(Path.Combine(GameDir, "Data/levels.txt")));
         Assert.Equal("levels 1", File.ReadAllText(Path.Combine(AppDir, "Backup/Data/levels.txt")));
+
+        // The server's file changes after its manifest was sent: the download no longer matches the manifest's hash
+        File.WriteAllText(ServerFile("Data/levels.txt"), "levels 3");
+        _engine.StatusChanged += (_, status) =>
+        {
+            if (status.StartsWith("Dosya güncelleniyor"))
+            {
+                File.WriteAllText(ServerFile("Data/levels.txt"), "levels 4");
+            }
+        };
+        Assert.False(await _engine.StartPatchAsync(info));
+        Assert.Equal("Güncelleme Hatası: Geçersiz dosya özeti: Data/levels.txt", _statuses.Last());
+        Assert.Equal("levels 2", File.ReadAllText(Path.Combine(GameDir, "Data/levels.txt")));
     }
 
     [Fact]
