@@ -3,7 +3,6 @@ using System.Net.Http;
 using System.Windows;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
-using CancellationToken = System.Threading.CancellationToken;
 
 namespace ValdaBex;
 
@@ -34,8 +33,7 @@ public partial class MainWindow : Window
         PlayButton.IsEnabled = false;
         PlayButton.Content = "KONTROL EDİLİYOR";
 
-        var info = await _patcherEngine.CheckVersionAsync();
-        _versionInfo = info;
+        _versionInfo = await _patcherEngine.CheckVersionAsync();
 
         if (_versionInfo == null)
         {
