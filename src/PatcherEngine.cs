@@ -165,24 +165,24 @@ public class PatcherEngine
             var filesToDownload = new List<FileInfoData>();
             long totalBytes = 0;
 
-            foreach (var sFile in serverManifest.files)
+            foreach (var serverFile in serverManifest.files)
             {
-                var localPath = ResolvePathInside(_gameDirectory, sFile.path);
-                var checkLocally = localManifest.files.FirstOrDefault(f => f.path == sFile.path);
+                var localPath = ResolvePathInside(_gameDirectory, serverFile.path);
+                var localFile = localManifest.files.FirstOrDefault(f => f.path == serverFile.path);
 
                 bool isMissing = !File.Exists(localPath);
                 bool isModified = false;
 
                 if (!isMissing)
                 {
-                    var recordedHash = checkLocally?.hash ?? "";
-                    if (string.IsNullOrEmpty(recordedHash) || recordedHash != sFile.hash)
+                    var recordedHash = localFile?.hash ?? "";
+                    if (string.IsNullOrEmpty(recordedHash) || recordedHash != serverFile.hash)
                     {
                         // Check physical MD5
                         try
                         {
                             var currentHash = await CalculateMD5Async(localPath, cancellationToken);
-                            if (currentHash != sFile.hash)
+                            if (currentHash != serverFile.hash)
                             {
                                 isModified = true;
                             }
@@ -196,8 +196,8 @@ public class PatcherEngine
 
                 if (isMissing || isModified || versionInfo.force_full_reinstall)
                 {
-                    filesToDownload.Add(sFile);
-                    totalBytes += sFile.size;
+                    filesToDownload.Add(serverFile);
+                    totalBytes += serverFile.size;
                 }
             }
 
